@@ -62,6 +62,45 @@ namespace bitTUNE
         private bool RealtekUpgrade;
 
         /// <summary>
+        /// Event that the overlapped reads and writes of the device signal
+        /// </summary>
+        private IntPtr ioEvent;
+        /// <summary>
+        /// Device interface class of HID devices
+        /// </summary>
+        private static Guid hidGuid = new Guid(0x4d1e55b2, 0xf16f, 0x11cf, 0x88, 0xcb, 0x00, 0x11, 0x11, 0x00, 0x00, 0x30);
+
+        /// <summary>
+        /// Creates the form and its buffers, registers for HID device notifications, opens a
+        /// device that is already attached and starts ReadWriteThread
+        /// </summary>
+        public unsafe FrmMain()
+        {
+            this.InitializeComponent();
+            this.serial_number = (byte*)Module1.malloc(14u);
+            this.fw_version = (byte*)Module1.malloc(4u);
+            memoryRegions = (_MEMORY_REGION*)Module1.malloc((uint)(6 * sizeof(_MEMORY_REGION)));
+            Module1.MyDevicePathName = Module1.malloc(1024u);
+            this.bootloaderState = byte.MaxValue;
+            this.QueryThreadResults = byte.MaxValue;
+            this.ProgramThreadResults = byte.MaxValue;
+            this.ioEvent = Module1.CreateEventW(IntPtr.Zero, 1, 0, IntPtr.Zero);
+            // DEV_BROADCAST_DEVICEINTERFACE_W: size, DBT_DEVTYP_DEVICEINTERFACE, reserved, class
+            // GUID and an empty name.
+            byte* filter = stackalloc byte[32];
+            *(int*)filter = 32;
+            *(int*)(filter + 4) = 5;
+            *(int*)(filter + 8) = 0;
+            *(Guid*)(filter + 12) = hidGuid;
+            *(int*)(filter + 28) = 0;
+            Module1.RegisterDeviceNotificationW(this.Handle, filter, 0u);
+            // A device that is already attached is opened as if it had just arrived.
+            Message message = Message.Create(this.Handle, 537, (IntPtr)32768, IntPtr.Zero);
+            this.WndProc(ref message);
+            this.ReadWriteThread.RunWorkerAsync();
+        }
+
+        /// <summary>
         /// Releases the USB handles and the components
         /// </summary>
         private unsafe void ReleaseResources()
@@ -961,6 +1000,480 @@ namespace bitTUNE
         private void buttonReadRealtekUpdate_Click(object sender, EventArgs e)
         {
             Module1.RealtekReadUpgrade = true;
+        }
+
+        /// <summary>
+        /// CheckIfPresentAndGetUSBDevicePath method
+        /// </summary>
+        private unsafe int CheckIfPresentAndGetUSBDevicePath()
+        {
+            // Walks the present HID interfaces and stops at the one whose path holds the device id.
+            // Its SP_DEVICE_INTERFACE_DETAIL_DATA_W is left in MyDevicePathName.
+            Guid guid = hidGuid;
+            IntPtr deviceInfoTable = Module1.SetupDiGetClassDevsW(&guid, IntPtr.Zero, IntPtr.Zero, 18u);
+            bool flag = deviceInfoTable == (IntPtr)(-1);
+            if (flag)
+            {
+                return 0;
+            }
+            // SP_DEVICE_INTERFACE_DATA: cbSize, class GUID, flags and a pointer-sized reserved field.
+            byte* interfaceData = stackalloc byte[32];
+            int result = 0;
+            uint index = 0u;
+            while (result == 0)
+            {
+                *(int*)interfaceData = 24 + IntPtr.Size;
+                bool flag2 = Module1.SetupDiEnumDeviceInterfaces(deviceInfoTable, IntPtr.Zero, &guid, index, interfaceData) != 0;
+                if (!flag2)
+                {
+                    break;
+                }
+                *(int*)Module1.MyDevicePathName = IntPtr.Size == 8 ? 8 : 6;
+                bool flag3 = Module1.SetupDiGetDeviceInterfaceDetailW(deviceInfoTable, interfaceData, Module1.MyDevicePathName, 1024u, null, IntPtr.Zero) != 0;
+                if (flag3)
+                {
+                    string path = new string((char*)((byte*)Module1.MyDevicePathName + 4));
+                    bool flag4 = path.ToLowerInvariant().Contains("vid_04d8&pid_003c");
+                    if (flag4)
+                    {
+                        result = 1;
+                    }
+                }
+                index += 1u;
+            }
+            Module1.SetupDiDestroyDeviceInfoList(deviceInfoTable);
+            return result;
+        }
+
+        /// <summary>
+        /// TransferReport method
+        /// </summary>
+        private unsafe bool TransferReport(byte* report, bool write)
+        {
+            // The handles are overlapped: a transfer that is still pending is waited for, and one
+            // that is not done within a second is cancelled, so a pulled device cannot hang.
+            NativeOverlapped overlapped = default(NativeOverlapped);
+            overlapped.EventHandle = this.ioEvent;
+            IntPtr handle = write ? Module1.WriteHandleToUSBDevice : Module1.ReadHandleToUSBDevice;
+            uint count = 0u;
+            bool flag = (write ? Module1.WriteFile(handle, report, 65u, &count, &overlapped) : Module1.ReadFile(handle, report, 65u, &count, &overlapped)) != 0;
+            if (!flag)
+            {
+                bool flag2 = Module1.GetLastError() == 997u;
+                if (flag2)
+                {
+                    bool flag3 = Module1.WaitForSingleObject(this.ioEvent, 1000u) == 0u;
+                    if (flag3)
+                    {
+                        flag = Module1.GetOverlappedResult(handle, &overlapped, &count, 0) != 0;
+                    }
+                    else
+                    {
+                        Module1.CancelIo(handle);
+                        Module1.GetOverlappedResult(handle, &overlapped, &count, 1);
+                    }
+                }
+            }
+            return flag;
+        }
+
+        /// <summary>
+        /// DeviceCommand method
+        /// </summary>
+        private unsafe bool DeviceCommand(byte* report, bool reply)
+        {
+            // report[1] holds the command and the bytes after it its parameters. A reply repeats
+            // the command in byte 1.
+            byte command = report[1];
+            report[0] = 0;
+            bool flag = this.TransferReport(report, true);
+            if (flag && reply)
+            {
+                flag = this.TransferReport(report, false) && report[1] == command;
+            }
+            return flag;
+        }
+
+        /// <summary>
+        /// ReadWriteThread_DoWork method
+        /// </summary>
+        private unsafe void ReadWriteThread_DoWork(object sender, DoWorkEventArgs e)
+        {
+            byte* report = stackalloc byte[65];
+            bool queried = false;
+            while (!this.IsDisposed)
+            {
+                // The device is talked to only while it is open and no query or program thread
+                // owns it. Each pass carries out one request.
+                bool flag = Module1.deviceOpened == 1 && Module1.deviceRemoved == 0 && this.bootloaderState == 255;
+                if (!flag)
+                {
+                    Thread.Sleep(5);
+                }
+                else if (Module1.deviceAttached)
+                {
+                    Module1.deviceAttached = false;
+                    report[1] = 129;
+                    bool flag2 = this.DeviceCommand(report, true);
+                    if (flag2)
+                    {
+                        Module1.buttonPressed = report[2];
+                        byte b = 0;
+                        do
+                        {
+                            *(this.fw_version + b) = report[3 + b];
+                            b += 1;
+                        }
+                        while ((int)b < 4);
+                        Module1.FirmwareVersion = true;
+                        bool flag3 = Module1.buttonPressed == 2;
+                        if (flag3)
+                        {
+                            this.DeviceAttached();
+                        }
+                    }
+                }
+                else if (Module1.ResetDevice || Module1.RunBootloader)
+                {
+                    // Both make the device re-enumerate, so its mode is not known until the next
+                    // attach.
+                    report[1] = (byte)(Module1.ResetDevice ? 8 : 130);
+                    Module1.ResetDevice = false;
+                    Module1.RunBootloader = false;
+                    this.DeviceCommand(report, false);
+                    Module1.buttonPressed = 0;
+                }
+                else if (Module1.SerialNumberRead)
+                {
+                    Module1.SerialNumberRead = false;
+                    report[1] = 131;
+                    bool flag4 = this.DeviceCommand(report, true);
+                    if (flag4)
+                    {
+                        byte b2 = 0;
+                        do
+                        {
+                            *(this.serial_number + b2) = report[2 + b2];
+                            b2 += 1;
+                        }
+                        while ((int)b2 < 14);
+                        Module1.SerialNumber = true;
+                        Module1.SerialNumberReadDone = true;
+                    }
+                }
+                else if (Module1.SerialNumberWrite)
+                {
+                    Module1.SerialNumberWrite = false;
+                    report[1] = 132;
+                    byte b3 = 0;
+                    do
+                    {
+                        report[2 + b3] = *(this.serial_number + b3);
+                        b3 += 1;
+                    }
+                    while ((int)b3 < 14);
+                    Module1.SerialNumberWriteDone = this.DeviceCommand(report, true);
+                }
+                else if (Module1.RealtekBoardOn || Module1.RealtekBoardOff || Module1.RealtekUpgradeOn || Module1.RealtekUpgradeOff)
+                {
+                    bool board = Module1.RealtekBoardOn || Module1.RealtekBoardOff;
+                    report[1] = (byte)(board ? 133 : 134);
+                    report[2] = (byte)((board ? Module1.RealtekBoardOn : Module1.RealtekUpgradeOn) ? 1 : 0);
+                    if (board)
+                    {
+                        Module1.RealtekBoardOn = false;
+                        Module1.RealtekBoardOff = false;
+                    }
+                    else
+                    {
+                        Module1.RealtekUpgradeOn = false;
+                        Module1.RealtekUpgradeOff = false;
+                    }
+                    this.DeviceCommand(report, false);
+                }
+                else if (Module1.RealtekReadBoard || Module1.RealtekReadUpgrade)
+                {
+                    // One READ_REALTEK answers both states; each pending read takes its own.
+                    bool readBoard = Module1.RealtekReadBoard;
+                    bool readUpgrade = Module1.RealtekReadUpgrade;
+                    Module1.RealtekReadBoard = false;
+                    Module1.RealtekReadUpgrade = false;
+                    report[1] = 135;
+                    bool flag5 = this.DeviceCommand(report, true);
+                    if (flag5 && readBoard)
+                    {
+                        this.RealtekBoard = report[2] != 0;
+                    }
+                    if (flag5 && readUpgrade)
+                    {
+                        this.RealtekUpgrade = report[3] != 0;
+                    }
+                }
+                else if (Module1.ProgramVerify && Module1.buttonPressed == 1)
+                {
+                    // The update runs in the bootloader, so the device is switched first and the
+                    // request stays pending across the re-enumeration.
+                    report[1] = 130;
+                    this.DeviceCommand(report, false);
+                    Module1.buttonPressed = 0;
+                }
+                else if (Module1.ProgramVerify && Module1.buttonPressed == 2 && !queried)
+                {
+                    // A fresh query gives blank region buffers for the file.
+                    queried = true;
+                    Module1.readBack = false;
+                    this.DeviceAttached();
+                }
+                else if (Module1.ProgramVerify && Module1.buttonPressed == 2)
+                {
+                    // Nothing is erased unless the file that SEARCH showed loads into the buffers.
+                    queried = false;
+                    Module1.ProgramVerify = false;
+                    string path = (string)this.Invoke(new Func<string>(() => this.txtHEXPath.Text));
+                    bool flag6 = Module1.readBack && path.Length != 0 && this.OpenHexFile(path);
+                    if (flag6)
+                    {
+                        Module1.LastProgramResult = 0;
+                        this.ProgramVerifyDevice();
+                    }
+                }
+                else
+                {
+                    Thread.Sleep(5);
+                }
+            }
+        }
+
+        /// <summary>
+        /// QueryThreadStart method
+        /// </summary>
+        private unsafe void QueryThreadStart()
+        {
+            // QueryThreadResults: 1 done, 2 write failed, 3 read failed.
+            byte* report = stackalloc byte[65];
+            report[0] = 0;
+            report[1] = 2;
+            bool flag = this.TransferReport(report, true);
+            if (!flag)
+            {
+                this.QueryThreadResults = 2;
+                return;
+            }
+            bool flag2 = this.TransferReport(report, false) && report[1] == 2;
+            if (!flag2)
+            {
+                this.QueryThreadResults = 3;
+                return;
+            }
+            this.bytesPerPacket = report[2];
+            switch (report[3])
+            {
+            // PIC24: two bytes per address, also in the HEX file, and four per instruction word.
+            case 2:
+                this.bytesPerAddress = 2;
+                this.bytesPerAddressInHex = 2;
+                this.bytesPerInstructionWord = 4;
+                break;
+            // PIC32
+            case 3:
+                this.bytesPerAddress = 1;
+                this.bytesPerAddressInHex = 1;
+                this.bytesPerInstructionWord = 4;
+                break;
+            // PIC18
+            default:
+                this.bytesPerAddress = 1;
+                this.bytesPerAddressInHex = 1;
+                this.bytesPerInstructionWord = 2;
+                break;
+            }
+            // Up to six 9-byte entries from byte 4; type 0xFF ends the list.
+            byte b = 0;
+            while ((int)b < 6 && report[4 + (int)b * 9] != byte.MaxValue)
+            {
+                *(memoryRegions + b) = *(_MEMORY_REGION*)(report + 4 + (int)b * 9);
+                b += 1;
+            }
+            this.memoryRegionsDetected = b;
+            this.QueryThreadResults = 1;
+        }
+
+        /// <summary>
+        /// ProgramThreadStart method
+        /// </summary>
+        private unsafe void ProgramThreadStart()
+        {
+            // ProgramThreadResults: 5 erasing, 6 programming, then 1 verified, 2 write failed,
+            // 3 read failed, 4 mismatch.
+            byte* report = stackalloc byte[65];
+            this.ProgramThreadResults = 5;
+            report[0] = 0;
+            report[1] = 4;
+            bool flag = this.TransferReport(report, true);
+            // The erase has finished when the device answers a query again.
+            bool answered = false;
+            while (flag && !answered)
+            {
+                report[1] = 2;
+                flag = this.TransferReport(report, true);
+                answered = flag && this.TransferReport(report, false) && report[1] == 2;
+            }
+            if (!flag)
+            {
+                this.ProgramThreadResults = 2;
+                return;
+            }
+            this.ProgramThreadResults = 6;
+            byte result = this.TransferRegions(report, 5);
+            bool flag2 = result == 0;
+            if (flag2)
+            {
+                report[1] = 6;
+                result = (byte)(this.TransferReport(report, true) ? this.TransferRegions(report, 7) : 2);
+            }
+            bool flag3 = result == 0;
+            if (flag3)
+            {
+                // The device starts the new firmware before the tick reports success.
+                report[1] = 8;
+                this.TransferReport(report, true);
+                result = 1;
+            }
+            this.ProgramThreadResults = result;
+        }
+
+        /// <summary>
+        /// TransferRegions method
+        /// </summary>
+        private unsafe byte TransferRegions(byte* report, byte command)
+        {
+            // Sends every region buffer in packets of bytesPerPacket with PROGRAM_DEVICE (5), or
+            // reads each packet back with GET_DATA (7) and compares it. Returns 0, or the
+            // failure's result code.
+            byte b = 0;
+            while ((int)b < (int)this.memoryRegionsDetected)
+            {
+                byte* ptr = this.getMemoryRegion(b);
+                uint length = (memoryRegions + b)->Size * this.bytesPerAddress;
+                uint offset = 0u;
+                while (offset < length)
+                {
+                    byte count = (byte)Math.Min((uint)this.bytesPerPacket, length - offset);
+                    report[1] = command;
+                    *(uint*)(report + 2) = (memoryRegions + b)->Address + offset / this.bytesPerAddress;
+                    report[6] = count;
+                    bool programming = command == 5;
+                    int i = 0;
+                    while (programming && i < (int)count)
+                    {
+                        report[7 + i] = ptr[offset + (uint)i];
+                        i++;
+                    }
+                    bool flag = this.TransferReport(report, true);
+                    if (!flag)
+                    {
+                        return 2;
+                    }
+                    if (!programming)
+                    {
+                        bool flag2 = this.TransferReport(report, false) && report[1] == command;
+                        if (!flag2)
+                        {
+                            return 3;
+                        }
+                        while (i < (int)count)
+                        {
+                            bool flag3 = report[7 + i] != ptr[offset + (uint)i];
+                            if (flag3)
+                            {
+                                return 4;
+                            }
+                            i++;
+                        }
+                    }
+                    offset += count;
+                }
+                b += 1;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// OpenHexFile method
+        /// </summary>
+        private unsafe bool OpenHexFile(string path)
+        {
+            // Refuses a missing, unreadable or malformed file or a wrong checksum. While the
+            // region buffers are ready (readBack), each data byte inside a region is stored at its
+            // offset there.
+            string[] lines;
+            try
+            {
+                lines = System.IO.File.ReadAllLines(path);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            uint extendedAddress = 0u;
+            foreach (string text in lines)
+            {
+                string line = text.Trim();
+                if (line.Length == 0)
+                {
+                    continue;
+                }
+                // ':', length, address, type, length data bytes and the checksum, all as hex pairs.
+                bool flag = line[0] == ':' && line.Length >= 11 && line.Length == 11 + 2 * (int)this.StringToHex(line.Substring(1, 2));
+                if (!flag)
+                {
+                    return false;
+                }
+                byte checksum = 0;
+                int i = 1;
+                while (i < line.Length)
+                {
+                    checksum += (byte)this.StringToHex(line.Substring(i, 2));
+                    i += 2;
+                }
+                bool flag2 = checksum != 0;
+                if (flag2)
+                {
+                    return false;
+                }
+                uint length = this.StringToHex(line.Substring(1, 2));
+                uint address = this.StringToHex(line.Substring(3, 4));
+                switch (this.StringToHex(line.Substring(7, 2)))
+                {
+                case 0u:
+                    uint j = 0u;
+                    while (Module1.readBack && j < length)
+                    {
+                        uint hexAddress = extendedAddress + address + j;
+                        byte b = 0;
+                        while ((int)b < (int)this.memoryRegionsDetected)
+                        {
+                            uint start = (memoryRegions + b)->Address * this.bytesPerAddress;
+                            uint end = ((memoryRegions + b)->Address + (memoryRegions + b)->Size) * this.bytesPerAddress;
+                            bool flag3 = hexAddress >= start && hexAddress < end;
+                            if (flag3)
+                            {
+                                *(this.getMemoryRegion(b) + (hexAddress - start)) = (byte)this.StringToHex(line.Substring(9 + (int)j * 2, 2));
+                            }
+                            b += 1;
+                        }
+                        j += 1u;
+                    }
+                    break;
+                case 1u:
+                    return true;
+                case 4u:
+                    extendedAddress = this.StringToHex(line.Substring(9, 4)) << 16;
+                    break;
+                }
+            }
+            // A file without its end record is incomplete.
+            return false;
         }
 
         /// <summary>
