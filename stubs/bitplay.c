@@ -215,6 +215,7 @@ static void device_command(const uint8_t *in)
 
 static BOOL transfer(HANDLE h, uint8_t *buffer, DWORD size, DWORD *done, OVERLAPPED *ov, int write)
 {
+    if (write) usleep(1000);  /* the interrupt endpoint takes one report a millisecond */
     pthread_mutex_lock(&lock);
     int i = slot(h, FILEH);
     BOOL ok = 0;
