@@ -225,16 +225,15 @@ static BOOL transfer(HANDLE h, uint8_t *buffer, DWORD size, DWORD *done, OVERLAP
     else {
         int e = slot(ov->hEvent, EVENT);
         if (e >= 0) handles[e].signaled = 0;
-        ov->Internal = STATUS_PENDING;
-        if (write) device_command(buffer);
-        handles[i].pending = ov;
-        handles[i].buffer = write ? NULL : buffer;
         if (write) {
+            device_command(buffer);
             ov->Internal = 0;
             ov->InternalHigh = REPORT;
-            handles[i].pending = NULL;
             if (e >= 0) handles[e].signaled = 1;
         } else {
+            ov->Internal = STATUS_PENDING;
+            handles[i].pending = ov;
+            handles[i].buffer = buffer;
             complete_reads();
         }
         ok = ov->Internal == 0;
