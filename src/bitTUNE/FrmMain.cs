@@ -1350,6 +1350,7 @@ namespace bitTUNE
             // Sends every region buffer in packets of bytesPerPacket with PROGRAM_DEVICE (5), or
             // reads each packet back with GET_DATA (7) and compares it. Returns 0, or the
             // failure's result code.
+            bool programming = command == 5;
             byte b = 0;
             while ((int)b < (int)this.memoryRegionsDetected)
             {
@@ -1362,7 +1363,6 @@ namespace bitTUNE
                     report[1] = command;
                     *(uint*)(report + 2) = (memoryRegions + b)->Address + offset / this.bytesPerAddress;
                     report[6] = count;
-                    bool programming = command == 5;
                     int i = 0;
                     while (programming && i < (int)count)
                     {
@@ -1424,7 +1424,8 @@ namespace bitTUNE
                     continue;
                 }
                 // ':', length, address, type, length data bytes and the checksum, all as hex pairs.
-                bool flag = line[0] == ':' && line.Length >= 11 && line.Length == 11 + 2 * (int)this.StringToHex(line.Substring(1, 2));
+                uint length = line.Length >= 11 ? this.StringToHex(line.Substring(1, 2)) : 0u;
+                bool flag = line[0] == ':' && line.Length >= 11 && line.Length == 11 + 2 * (int)length;
                 if (!flag)
                 {
                     return false;
@@ -1441,7 +1442,6 @@ namespace bitTUNE
                 {
                     return false;
                 }
-                uint length = this.StringToHex(line.Substring(1, 2));
                 uint address = this.StringToHex(line.Substring(3, 4));
                 switch (this.StringToHex(line.Substring(7, 2)))
                 {
