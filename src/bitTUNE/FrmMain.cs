@@ -262,11 +262,11 @@ namespace bitTUNE
         {
             // Only this message with the four wParam codes below makes the device path be checked
             // again. All other messages go straight to the base handler.
-            bool num = m.Msg == 537;
-            if (num)
+            bool flag = m.Msg == 537;
+            if (flag)
             {
-                bool num2 = (int)m.WParam == 32768 || (int)m.WParam == 32771 || (int)m.WParam == 32772 || (int)m.WParam == 24;
-                if (num2)
+                bool flag2 = (int)m.WParam == 32768 || (int)m.WParam == 32771 || (int)m.WParam == 32772 || (int)m.WParam == 24;
+                if (flag2)
                 {
                     // Cleared on every such notification. It is set again only after a successful
                     // query has prepared the region buffers.
@@ -282,13 +282,13 @@ namespace bitTUNE
                             // The path text starts 4 bytes into MyDevicePathName. The same path is
                             // opened twice, once for writing and once for reading.
                             Module1.WriteHandleToUSBDevice = Module1.CreateFileW((char*)((byte*)Module1.MyDevicePathName + 4), 1073741824u, 3u, 0, 3u, 1073741824u, 0);
-                            uint num3 = Module1.GetLastError();
+                            uint writeError = Module1.GetLastError();
                             Module1.ReadHandleToUSBDevice = Module1.CreateFileW((char*)((byte*)Module1.MyDevicePathName + 4), 2147483648u, 3u, 0, 3u, 1073741824u, 0);
-                            uint num4 = Module1.GetLastError();
+                            uint readError = Module1.GetLastError();
                             // The device counts as open only if both opens left no error. On a
                             // partial failure the handle that did open is closed below, so none is
                             // held.
-                            bool flag6 = num3 == 0u & num4 == 0u;
+                            bool flag6 = writeError == 0u & readError == 0u;
                             if (flag6)
                             {
                                 Module1.deviceOpened = 1;
@@ -299,12 +299,12 @@ namespace bitTUNE
                             {
                                 Module1.deviceOpened = 0;
                                 Module1.deviceRemoved = 1;
-                                bool flag7 = num3 == 0u;
+                                bool flag7 = writeError == 0u;
                                 if (flag7)
                                 {
                                     Module1.CloseHandle(Module1.WriteHandleToUSBDevice);
                                 }
-                                bool flag8 = num4 == 0u;
+                                bool flag8 = readError == 0u;
                                 if (flag8)
                                 {
                                     Module1.CloseHandle(Module1.ReadHandleToUSBDevice);
@@ -1480,11 +1480,11 @@ namespace bitTUNE
         /// Dispose method
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            // When A_0 is false only the base class is disposed, and the USB handles are not
+            // When disposing is false only the base class is disposed, and the USB handles are not
             // touched.
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
