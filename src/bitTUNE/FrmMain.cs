@@ -376,7 +376,7 @@ namespace bitTUNE
             bool firmwareVersion = Module1.FirmwareVersion;
             if (firmwareVersion)
             {
-                bool flag7 = Module1.buttonPressed == 1;
+                bool flag7 = Module1.deviceMode == 1;
                 if (flag7)
                 {
                     byte* ptr = this.fw_version;
@@ -399,7 +399,7 @@ namespace bitTUNE
                 }
                 else
                 {
-                    bool flag8 = Module1.buttonPressed == 2;
+                    bool flag8 = Module1.deviceMode == 2;
                     if (flag8)
                     {
                         this.txtOutputConsole.Text = "BOOTLOADER mode";
@@ -436,7 +436,7 @@ namespace bitTUNE
             // timer interval.
             Module1.SerialNumberWriteDone = false;
             Module1.SerialNumberReadDone = false;
-            byte b5 = Module1.buttonPressed;
+            byte b5 = Module1.deviceMode;
             if (b5 == 2)
             {
                 byte b6 = this.bootloaderState;
@@ -647,7 +647,7 @@ namespace bitTUNE
             bool flag = Module1.deviceOpened != 0;
             if (flag)
             {
-                bool flag2 = Module1.buttonPressed == 1;
+                bool flag2 = Module1.deviceMode == 1;
                 if (flag2)
                 {
                     this.txtHEXPath.Enabled = false;
@@ -656,7 +656,7 @@ namespace bitTUNE
                 }
                 else
                 {
-                    bool flag3 = Module1.buttonPressed == 2;
+                    bool flag3 = Module1.deviceMode == 2;
                     if (flag3)
                     {
                         this.txtHEXPath.Enabled = false;
@@ -792,7 +792,7 @@ namespace bitTUNE
             {
                 // In mode 2 the user is first told to switch the selector OFF. ProgramVerify is
                 // requested in either mode.
-                bool flag2 = Module1.buttonPressed == 2;
+                bool flag2 = Module1.deviceMode == 2;
                 if (flag2)
                 {
                     MessageBox.Show("... set 'SYSTEM UPGRADE MODE' selector to 'OFF' position", "Please...", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -1117,7 +1117,7 @@ namespace bitTUNE
                     bool flag2 = this.DeviceCommand(report, true);
                     if (flag2)
                     {
-                        Module1.buttonPressed = report[2];
+                        Module1.deviceMode = report[2];
                         byte b = 0;
                         do
                         {
@@ -1126,7 +1126,7 @@ namespace bitTUNE
                         }
                         while ((int)b < 4);
                         Module1.FirmwareVersion = true;
-                        bool flag3 = Module1.buttonPressed == 2;
+                        bool flag3 = Module1.deviceMode == 2;
                         if (flag3)
                         {
                             this.DeviceAttached();
@@ -1141,7 +1141,7 @@ namespace bitTUNE
                     Module1.ResetDevice = false;
                     Module1.RunBootloader = false;
                     this.DeviceCommand(report, false);
-                    Module1.buttonPressed = 0;
+                    Module1.deviceMode = 0;
                 }
                 else if (Module1.SerialNumberRead)
                 {
@@ -1209,22 +1209,22 @@ namespace bitTUNE
                         this.RealtekUpgrade = report[3] != 0;
                     }
                 }
-                else if (Module1.ProgramVerify && Module1.buttonPressed == 1)
+                else if (Module1.ProgramVerify && Module1.deviceMode == 1)
                 {
                     // The update runs in the bootloader, so the device is switched first and the
                     // request stays pending across the re-enumeration.
                     report[1] = 130;
                     this.DeviceCommand(report, false);
-                    Module1.buttonPressed = 0;
+                    Module1.deviceMode = 0;
                 }
-                else if (Module1.ProgramVerify && Module1.buttonPressed == 2 && !queried)
+                else if (Module1.ProgramVerify && Module1.deviceMode == 2 && !queried)
                 {
                     // A fresh query gives blank region buffers for the file.
                     queried = true;
                     Module1.readBack = false;
                     this.DeviceAttached();
                 }
-                else if (Module1.ProgramVerify && Module1.buttonPressed == 2)
+                else if (Module1.ProgramVerify && Module1.deviceMode == 2)
                 {
                     // Nothing is erased unless the file that SEARCH showed loads into the buffers.
                     queried = false;

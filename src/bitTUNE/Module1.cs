@@ -29,7 +29,7 @@ namespace bitTUNE
         /// <summary>
         /// The device's mode as GET_STATUS reports it: 1 application, 2 bootloader, 0 not known.
         /// </summary>
-        public static byte buttonPressed;
+        public static byte deviceMode;
         public static bool FirmwareVersion;
         public static bool SerialNumber;
         public static bool SerialNumberRead;
