@@ -64,8 +64,7 @@ namespace CrtImplementationDetails
 			string str;
 			if (InnerException != null)
 			{
-				string text = InnerException.ToString();
-				str = text;
+				str = InnerException.ToString();
 			}
 			else
 			{
@@ -74,8 +73,7 @@ namespace CrtImplementationDetails
 			string str2;
 			if (NestedException != null)
 			{
-				string text = NestedException.ToString();
-				str2 = text;
+				str2 = NestedException.ToString();
 			}
 			else
 			{
@@ -113,7 +111,7 @@ namespace CrtImplementationDetails
 				text4 = string.Empty;
 			}
 			array[3] = text4;
-			return string.Format("\n{0}: {1}\n--- Start of primary exception ---\n{2}\n--- End of primary exception ---\n\n--- Start of nested exception ---\n{3}\n--- End of nested exception ---\n", array);
+			return string.Format(formatString, array);
 		}
 		[SecurityCritical]
 		public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
