@@ -29,8 +29,7 @@ namespace bitTUNE
         private byte QueryThreadResults;
         private byte ProgramThreadResults;
         /// <summary>
-        /// Table of memory regions with a stride of 9 bytes per entry. The region size is read as
-        /// an int at byte offset 5 of each entry, both when allocating and when filling.
+        /// Table of the memory regions that the bootloader reported, 9 packed bytes per entry.
         /// </summary>
         private static unsafe _MEMORY_REGION* memoryRegions;
         /// <summary>
@@ -349,17 +348,7 @@ namespace bitTUNE
                     this.lblStatus.Text = "bit Play HD online";
                 }
             }
-            bool flag3 = Module1.deviceOpened == 0;
-            bool flag4;
-            if (!flag3)
-            {
-                flag4 = (Module1.deviceRemoved == 1);
-            }
-            else
-            {
-                flag4 = true;
-            }
-            bool flag5 = flag4;
+            bool flag5 = Module1.deviceOpened == 0 || Module1.deviceRemoved == 1;
             if (flag5)
             {
                 bool flag6 = Module1.deviceAttachedAndPowered == 1;
@@ -373,27 +362,21 @@ namespace bitTUNE
                 }
             }
             this.EnableControls();
-            bool firmwareVersion = Module1.FirmwareVersion;
-            if (firmwareVersion)
+            if (Module1.FirmwareVersion)
             {
                 bool flag7 = Module1.deviceMode == 1;
                 if (flag7)
                 {
-                    byte* ptr = this.fw_version;
-                    byte b = *(ptr + 3);
-                    byte b2 = *(ptr + 2);
-                    byte b3 = *(ptr + 1);
-                    byte b4 = *ptr;
                     this.txtOutputConsole.Text = string.Concat(new string[]
 					{
 						"APPLICATION mode (version ",
-						b4.ToString(),
+						this.fw_version[0].ToString(),
 						".",
-						b3.ToString(),
+						this.fw_version[1].ToString(),
 						".",
-						b2.ToString(),
+						this.fw_version[2].ToString(),
 						".",
-						b.ToString(),
+						this.fw_version[3].ToString(),
 						")"
 					});
                 }
@@ -412,8 +395,7 @@ namespace bitTUNE
                 // Cleared after one display so the mode line is written once per report.
                 Module1.FirmwareVersion = false;
             }
-            bool serialNumber = Module1.SerialNumber;
-            if (serialNumber)
+            if (Module1.SerialNumber)
             {
                 string text = string.Empty;
                 text = string.Concat(text, string.Concat(Convert.ToString(*this.serial_number), "."));
@@ -436,14 +418,12 @@ namespace bitTUNE
             // timer interval.
             Module1.SerialNumberWriteDone = false;
             Module1.SerialNumberReadDone = false;
-            byte b5 = Module1.deviceMode;
-            if (b5 == 2)
+            if (Module1.deviceMode == 2)
             {
-                byte b6 = this.bootloaderState;
-                if (b6 == 0)
+                byte state = this.bootloaderState;
+                if (state == 0)
                 {
-                    byte b7 = this.QueryThreadResults;
-                    switch (b7)
+                    switch (this.QueryThreadResults)
                     {
                     // No result yet, so the next tick checks again.
                     case 0:
@@ -456,24 +436,24 @@ namespace bitTUNE
                             byte b8 = 0;
                             do
                             {
-                                byte* ptr2 = (byte*)(void*)this.getMemoryRegion(b8);
+                                byte* ptr2 = this.getMemoryRegion(b8);
                                 this.pData = ptr2;
                                 bool flag9 = ptr2 != null;
                                 if (flag9)
                                 {
-                                    Module1.free((void*)ptr2);
+                                    Module1.free(ptr2);
                                     this.setMemoryRegion(b8, null);
                                 }
                                 b8 += 1;
                             }
-                            while ((int)b8 < 6);
+                            while (b8 < 6);
                             byte b9 = 0;
                             bool allocationFailed = false;
-                            while ((int)b9 < (int)this.memoryRegionsDetected)
+                            while (b9 < this.memoryRegionsDetected)
                             {
                                 // Allocates one address more than the region size. For example, a
                                 // size of 256 with bytesPerAddress 2 gives (256+1)*2 = 514 bytes.
-                                void* value = Module1.malloc((uint)((*(int*)((byte*)memoryRegions + (int)b9 * 9 + 5) + 1) * (int)this.bytesPerAddress));
+                                void* value = Module1.malloc((memoryRegions[b9].Size + 1u) * this.bytesPerAddress);
                                 this.pData = (byte*)value;
                                 this.setMemoryRegion(b9, (byte*)value);
                                 bool flag11 = this.pData == null;
@@ -493,34 +473,33 @@ namespace bitTUNE
                                 byte b10 = 0;
                                 do
                                 {
-                                    byte* ptr3 = (byte*)(void*)this.getMemoryRegion(b10);
+                                    byte* ptr3 = this.getMemoryRegion(b10);
                                     this.pData = ptr3;
                                     bool flag13 = ptr3 != null;
                                     if (flag13)
                                     {
-                                        Module1.free((void*)ptr3);
+                                        Module1.free(ptr3);
                                         this.setMemoryRegion(b10, null);
                                     }
                                     b10 += 1;
                                 }
-                                while ((int)b10 < 6);
+                                while (b10 < 6);
                                 this.OutputConsoleMsg("\nERROR - application unable to allocate enough memory for the specified memory regions\n");
                                 this.bootloaderState = byte.MaxValue;
                                 this.QueryThreadResults = byte.MaxValue;
                                 return;
                             }
                             byte b11 = 0;
-                            while ((int)b11 < (int)this.memoryRegionsDetected)
+                            while (b11 < this.memoryRegionsDetected)
                             {
-                                byte* ptr4 = (byte*)(void*)this.getMemoryRegion(b11);
+                                byte* ptr4 = this.getMemoryRegion(b11);
                                 uint num2 = 0u;
-                                int* regionSize = (int*)((byte*)memoryRegions + (int)b11 * 9 + 5);
-                                while (num2 < (uint)(*regionSize * (int)this.bytesPerAddress))
+                                while (num2 < memoryRegions[b11].Size * this.bytesPerAddress)
                                 {
                                     // With 2 bytes per address every fourth byte (indices 3, 7,
                                     // 11, …) is 0 and the rest are 0xFF, giving FF FF FF 00
                                     // repeating. Other widths are filled entirely with 0xFF.
-                                    bool flag16 = (int)this.bytesPerAddress == 2 & (num2 + 1u & 3u) == 0u;
+                                    bool flag16 = this.bytesPerAddress == 2 & (num2 + 1u & 3u) == 0u;
                                     if (flag16)
                                     {
                                         *ptr4 = 0;
@@ -557,11 +536,9 @@ namespace bitTUNE
                 }
                 else
                 {
-                    byte b12 = b6;
-                    if (b12 == 1)
+                    if (state == 1)
                     {
-                        byte b13 = this.ProgramThreadResults;
-                        switch (b13)
+                        switch (this.ProgramThreadResults)
                         {
                         // Program thread still running with nothing to report yet.
                         case 0:
@@ -629,8 +606,7 @@ namespace bitTUNE
                 }
             }
             // Runs last, so a pending log write replaces any mode text set earlier in this tick.
-            bool consoleTime = Module1.ConsoleTime;
-            if (consoleTime)
+            if (Module1.ConsoleTime)
             {
                 this.txtOutputConsole.Text = this.ConsoleMsgList;
                 Module1.ConsoleTime = false;
@@ -691,8 +667,7 @@ namespace bitTUNE
             this.deviceAttached = true;
             Thread value = this.QueryThread;
             bool flag = value != null && value.IsAlive;
-            bool flag2 = flag;
-            if (flag2)
+            if (flag)
             {
                 this.OutputConsoleMsg("\nQuery thread already running\n");
             }
@@ -709,38 +684,34 @@ namespace bitTUNE
         /// </summary>
         private int ProgramVerifyDevice()
         {
-            checked
+            // Returns 0 when the thread was started, -1 when a program thread is still alive,
+            // and 1 when not in the 255 state.
+            bool flag = this.bootloaderState == byte.MaxValue;
+            int result;
+            if (flag)
             {
-                // Returns 0 when the thread was started, -1 when a program thread is still alive,
-                // and 1 when not in the 255 state.
-                bool flag = this.bootloaderState == 255;
-                int result;
-                if (flag)
+                this.bootloaderState = 1;
+                this.ProgramThreadResults = 0;
+                Thread value = this.ProgramThread;
+                bool flag2 = value != null && value.IsAlive;
+                if (flag2)
                 {
-                    this.bootloaderState = 1;
-                    this.ProgramThreadResults = 0;
-                    Thread value = this.ProgramThread;
-                    bool flag2 = value != null && value.IsAlive;
-                    bool flag3 = flag2;
-                    if (flag3)
-                    {
-                        this.OutputConsoleMsg("\nProgram thread already running\n");
-                        result = -1;
-                    }
-                    else
-                    {
-                        Thread thread = new Thread(new ThreadStart(this.ProgramThreadStart));
-                        this.ProgramThread = thread;
-                        thread.Start();
-                        result = 0;
-                    }
+                    this.OutputConsoleMsg("\nProgram thread already running\n");
+                    result = -1;
                 }
                 else
                 {
-                    result = 1;
+                    Thread thread = new Thread(new ThreadStart(this.ProgramThreadStart));
+                    this.ProgramThread = thread;
+                    thread.Start();
+                    result = 0;
                 }
-                return result;
             }
+            else
+            {
+                result = 1;
+            }
+            return result;
         }
 
         /// <summary>
@@ -893,39 +864,34 @@ namespace bitTUNE
         {
             // Parses from the last character, multiplying the weight by 16 per digit. For example,
             // "1A" gives 10*1 + 1*16 = 26, and an empty string gives 0.
-            uint num = 0u;
-            uint num2 = 1u;
+            uint result = 0u;
+            uint weight = 1u;
             byte b = 0;
-            bool flag = (int)b < s.Length;
-            if (flag)
+            while (b < s.Length)
             {
-                do
+                char c = s[s.Length - b - 1];
+                bool flag2 = c >= 'A' && c <= 'F';
+                if (flag2)
                 {
-                    char c = s[s.Length - (int)b - 1];
-                    bool flag2 = c >= 'A' && c <= 'F';
-                    if (flag2)
+                    c = (char)(c - 55);
+                }
+                else
+                {
+                    bool flag3 = c >= 'a' && c <= 'f';
+                    if (flag3)
                     {
-                        c = (char)(c - 55);
+                        c = (char)(c - 87);
                     }
                     else
                     {
-                        bool flag3 = c >= 'a' && c <= 'f';
-                        if (flag3)
-                        {
-                            c = (char)(c - 87);
-                        }
-                        else
-                        {
-                            c = (char)(c - 48);
-                        }
+                        c = (char)(c - 48);
                     }
-                    num += (uint)c * num2;
-                    num2 *= 16u;
-                    b += 1;
                 }
-                while ((int)b < s.Length);
+                result += c * weight;
+                weight *= 16u;
+                b += 1;
             }
-            return num;
+            return result;
         }
 
         /// <summary>
@@ -1105,7 +1071,7 @@ namespace bitTUNE
             {
                 // The device is talked to only while it is open and no query or program thread
                 // owns it. Each pass carries out one request.
-                bool flag = Module1.deviceOpened == 1 && Module1.deviceRemoved == 0 && this.bootloaderState == 255;
+                bool flag = Module1.deviceOpened == 1 && Module1.deviceRemoved == 0 && this.bootloaderState == byte.MaxValue;
                 if (!flag)
                 {
                     Thread.Sleep(5);
@@ -1124,7 +1090,7 @@ namespace bitTUNE
                             *(this.fw_version + b) = report[3 + b];
                             b += 1;
                         }
-                        while ((int)b < 4);
+                        while (b < 4);
                         Module1.FirmwareVersion = true;
                         bool flag3 = Module1.deviceMode == 2;
                         if (flag3)
@@ -1156,7 +1122,7 @@ namespace bitTUNE
                             *(this.serial_number + b2) = report[2 + b2];
                             b2 += 1;
                         }
-                        while ((int)b2 < 14);
+                        while (b2 < 14);
                         Module1.SerialNumber = true;
                         Module1.SerialNumberReadDone = true;
                     }
@@ -1171,7 +1137,7 @@ namespace bitTUNE
                         report[2 + b3] = *(this.serial_number + b3);
                         b3 += 1;
                     }
-                    while ((int)b3 < 14);
+                    while (b3 < 14);
                     Module1.SerialNumberWriteDone = this.DeviceCommand(report, true);
                 }
                 else if (Module1.RealtekBoardOn || Module1.RealtekBoardOff || Module1.RealtekUpgradeOn || Module1.RealtekUpgradeOff)
@@ -1289,9 +1255,9 @@ namespace bitTUNE
             }
             // Up to six 9-byte entries from byte 4; type 0xFF ends the list.
             byte b = 0;
-            while ((int)b < 6 && report[4 + (int)b * 9] != byte.MaxValue)
+            while (b < 6 && report[4 + b * 9] != byte.MaxValue)
             {
-                *(memoryRegions + b) = *(_MEMORY_REGION*)(report + 4 + (int)b * 9);
+                *(memoryRegions + b) = *(_MEMORY_REGION*)(report + 4 + b * 9);
                 b += 1;
             }
             this.memoryRegionsDetected = b;
@@ -1352,19 +1318,19 @@ namespace bitTUNE
             // failure's result code.
             bool programming = command == 5;
             byte b = 0;
-            while ((int)b < (int)this.memoryRegionsDetected)
+            while (b < this.memoryRegionsDetected)
             {
                 byte* ptr = this.getMemoryRegion(b);
-                uint length = (memoryRegions + b)->Size * this.bytesPerAddress;
+                uint length = memoryRegions[b].Size * this.bytesPerAddress;
                 uint offset = 0u;
                 while (offset < length)
                 {
                     byte count = (byte)Math.Min((uint)this.bytesPerPacket, length - offset);
                     report[1] = command;
-                    *(uint*)(report + 2) = (memoryRegions + b)->Address + offset / this.bytesPerAddress;
+                    *(uint*)(report + 2) = memoryRegions[b].Address + offset / this.bytesPerAddress;
                     report[6] = count;
                     int i = 0;
-                    while (programming && i < (int)count)
+                    while (programming && i < count)
                     {
                         report[7 + i] = ptr[offset + (uint)i];
                         i++;
@@ -1381,7 +1347,7 @@ namespace bitTUNE
                         {
                             return 3;
                         }
-                        while (i < (int)count)
+                        while (i < count)
                         {
                             bool flag3 = report[7 + i] != ptr[offset + (uint)i];
                             if (flag3)
@@ -1451,10 +1417,10 @@ namespace bitTUNE
                     {
                         uint hexAddress = extendedAddress + address + j;
                         byte b = 0;
-                        while ((int)b < (int)this.memoryRegionsDetected)
+                        while (b < this.memoryRegionsDetected)
                         {
-                            uint start = (memoryRegions + b)->Address * this.bytesPerAddress;
-                            uint end = ((memoryRegions + b)->Address + (memoryRegions + b)->Size) * this.bytesPerAddress;
+                            uint start = memoryRegions[b].Address * this.bytesPerAddress;
+                            uint end = (memoryRegions[b].Address + memoryRegions[b].Size) * this.bytesPerAddress;
                             bool flag3 = hexAddress >= start && hexAddress < end;
                             if (flag3)
                             {
