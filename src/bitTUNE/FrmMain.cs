@@ -787,18 +787,12 @@ namespace bitTUNE
         private void btnWriteSerialNumber_Click(object sender, EventArgs e)
         {
             bool flag = MessageBox.Show("Are you sure?", "Write Serial Number", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
-            bool flag2;
             if (flag)
             {
                 // Yes requests a write. No keeps whatever request is already pending instead of
                 // cancelling it.
-                flag2 = true;
+                Module1.SerialNumberWrite = true;
             }
-            else
-            {
-                flag2 = Module1.SerialNumberWrite;
-            }
-            Module1.SerialNumberWrite = flag2;
         }
 
         /// <summary>
