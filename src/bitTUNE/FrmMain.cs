@@ -1171,11 +1171,10 @@ namespace bitTUNE
                 }
                 else if (Module1.ProgramVerify && Module1.deviceMode == 1)
                 {
-                    // The update runs in the bootloader, so the device is switched first and the
-                    // request stays pending across the re-enumeration.
-                    report[1] = 130;
-                    this.DeviceCommand(report, false);
-                    Module1.deviceMode = 0;
+                    // The update runs in the bootloader, so the device is switched first through
+                    // the run-bootloader request, and the update request stays pending across the
+                    // re-enumeration.
+                    Module1.RunBootloader = true;
                 }
                 else if (Module1.ProgramVerify && Module1.deviceMode == 2 && !queried)
                 {
